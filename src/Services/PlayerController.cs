@@ -265,7 +265,7 @@ public sealed class PlayerController
         try
         {
             Engine.AudioSyncMs = S.AudioSyncMs;
-            Engine.Open(Current.Path_, start, Fx.Pitch, play: true);
+            Engine.Open(Current.Path_, start, Fx.Pitch, autoPlay: true);
             Engine.SetRate(Fx.Speed);
             ApplyFx();
             // A subtitle matches when its name begins with the video's name, so a video named

@@ -8,6 +8,7 @@ using System.Windows.Threading;
 using IxviNix.Core;
 using LibVLCSharp.Shared;
 using NAudio.Wave;
+using MediaPlayer = LibVLCSharp.Shared.MediaPlayer;
 
 namespace IxviNix.Services;
 
