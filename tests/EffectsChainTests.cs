@@ -137,6 +137,8 @@ public class EffectsChainTests
         var output = Run(Chain(fx, videoBoost: true), Tone(100, 0.9, 0.9, 1));
         Assert.All(output, s => Assert.InRange(s, -1f, 1f));
         Assert.True(output.Max() > 0.95f);
+        // The gain comes down instead of the peaks being cut off.
+        Assert.True(output.Count(s => Math.Abs(s) >= 1f) < output.Length / 20);
     }
 
     [Fact]

@@ -17,7 +17,7 @@ public sealed class EffectsChain
     readonly Biquad bassL = new(), bassR = new(), trebleL = new(), trebleR = new();
     readonly float[] echoL, echoR;
     readonly Reverb revL, revR;
-    int echoPos;
+    int echoPos, hold;
     double comp, lim = 1, phase;
 
     // Values taken from the settings by Apply.
@@ -72,7 +72,7 @@ public sealed class EffectsChain
         foreach (var b in eqL.Concat(eqR).Append(bassL).Append(bassR).Append(trebleL).Append(trebleR)) b.Clear();
         Array.Clear(echoL); Array.Clear(echoR);
         revL.Clear(); revR.Clear();
-        echoPos = 0; comp = 0; lim = 1; phase = 0;
+        echoPos = hold = 0; comp = 0; lim = 1; phase = 0;
     }
 
     /// <summary>Processes <paramref name="frames"/> stereo frames of <paramref name="buf"/> in place.</summary>
@@ -82,6 +82,7 @@ public sealed class EffectsChain
         if (!on && outGain == 1) return;
         double compAtt = Math.Exp(-1 / (0.005 * rate)), compRel = Math.Exp(-1 / (0.15 * rate));
         double limRel = Math.Exp(-1 / (0.1 * rate));
+        int holdLen = rate / 20;
         for (int f = 0; f < frames; f++)
         {
             double l = buf[2 * f], r = buf[2 * f + 1];
@@ -136,13 +137,17 @@ public sealed class EffectsChain
             }
             l *= outGain; r *= outGain;
 
-            // Limiter: the gain drops at once to keep the peak at full scale, then recovers over
-            // about 100 ms. Below full scale with the gain at 1 it changes nothing.
+            // Limiter: the gain drops at once to keep the peak at full scale. It holds while peaks
+            // still come near full scale, so the waves keep their shape instead of being flattened,
+            // and then recovers over about 100 ms. Below full scale with the gain at 1 it changes
+            // nothing.
             double need = Math.Max(Math.Abs(l), Math.Abs(r));
             if (need * lim > 1) lim = 1 / need;
+            if (need * lim > 0.9) hold = holdLen;
+            else if (hold > 0) hold--;
+            else if (lim < 1) { lim = 1 - (1 - lim) * limRel; if (lim > 0.999999) lim = 1; }
             buf[2 * f] = (float)Math.Clamp(l * lim, -1, 1);
             buf[2 * f + 1] = (float)Math.Clamp(r * lim, -1, 1);
-            if (lim < 1) { lim = 1 - (1 - lim) * limRel; if (lim > 0.999999) lim = 1; }
         }
     }
 
