@@ -101,7 +101,7 @@ public class EffectsChainTests
             var first = Run(chain, Impulse(0.1));
             // Settings applied mid-sound keep the delay line, as a slider move does.
             chain.Apply(new FxSettings { Echo = echo }, false);
-            var rest = Run(chain, Impulse(0.5).Select(_ => 0f).ToArray());
+            var rest = Run(chain, new float[Rate]);   // half a second of silence
             Assert.All(first.Skip(2), s => Assert.Equal(0, s));
             return rest.Max(Math.Abs);
         }
