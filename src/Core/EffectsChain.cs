@@ -12,9 +12,10 @@ public sealed class EffectsChain
     /// <summary>The fixed gain of "Louder video sound", about +4 dB.</summary>
     const double VideoBoostGain = 1.6;
 
-    readonly int rate;
-    readonly Biquad[] eqL = new Biquad[10], eqR = new Biquad[10];
-    readonly Biquad bassL = new(), bassR = new(), trebleL = new(), trebleR = new();
+    readonly int rate, holdLen;
+    readonly double compAtt, compRel, limRel;
+    readonly Biquad[] eq = new Biquad[10];
+    readonly Biquad bass = new(), treble = new();
     readonly float[] echoL, echoR;
     readonly Reverb revL, revR;
     int echoPos, hold;
@@ -27,7 +28,11 @@ public sealed class EffectsChain
     public EffectsChain(int sampleRate)
     {
         rate = sampleRate;
-        for (int i = 0; i < 10; i++) { eqL[i] = new Biquad(); eqR[i] = new Biquad(); }
+        // Level followers: the compressor reacts in 5 ms and lets go over 150 ms; the limiter
+        // holds for 50 ms and recovers over 100 ms.
+        compAtt = Math.Exp(-1 / (0.005 * rate)); compRel = Math.Exp(-1 / (0.15 * rate));
+        limRel = Math.Exp(-1 / (0.1 * rate)); holdLen = rate / 20;
+        for (int i = 0; i < 10; i++) eq[i] = new Biquad();
         // A 350 ms repeat.
         echoL = new float[rate * 35 / 100];
         echoR = new float[echoL.Length];
@@ -45,16 +50,10 @@ public sealed class EffectsChain
     {
         on = fx.On;
         outGain = videoBoost ? VideoBoostGain : 1;
-        for (int i = 0; i < 10; i++)
-        {
-            // Octave-wide bands (Q 1.41), each peaking at its centre by its gain.
-            eqL[i].Set(Biquad.Kind.Peak, rate, BandHz[i], 1.41, fx.Eq[i]);
-            eqR[i].Set(Biquad.Kind.Peak, rate, BandHz[i], 1.41, fx.Eq[i]);
-        }
-        bassL.Set(Biquad.Kind.LowShelf, rate, 100, 0.707, fx.Bass);
-        bassR.Set(Biquad.Kind.LowShelf, rate, 100, 0.707, fx.Bass);
-        trebleL.Set(Biquad.Kind.HighShelf, rate, 8000, 0.707, fx.Treble);
-        trebleR.Set(Biquad.Kind.HighShelf, rate, 8000, 0.707, fx.Treble);
+        // Octave-wide bands (Q 1.41), each peaking at its centre by its gain.
+        for (int i = 0; i < 10; i++) eq[i].Set(Biquad.Kind.Peak, rate, BandHz[i], 1.41, fx.Eq[i]);
+        bass.Set(Biquad.Kind.LowShelf, rate, 100, 0.707, fx.Bass);
+        treble.Set(Biquad.Kind.HighShelf, rate, 8000, 0.707, fx.Treble);
         gain = Math.Max(0, fx.Boost) / 100.0;
         balance = Math.Clamp(fx.Balance, -1, 1);
         width = Math.Max(0, fx.Width) / 100.0;
@@ -69,7 +68,8 @@ public sealed class EffectsChain
     /// <summary>Clears every filter, delay line and level follower: a new file, or bad output.</summary>
     public void Reset()
     {
-        foreach (var b in eqL.Concat(eqR).Append(bassL).Append(bassR).Append(trebleL).Append(trebleR)) b.Clear();
+        foreach (var b in eq) b.Clear();
+        bass.Clear(); treble.Clear();
         Array.Clear(echoL); Array.Clear(echoR);
         revL.Clear(); revR.Clear();
         echoPos = hold = 0; comp = 0; lim = 1; phase = 0;
@@ -80,18 +80,14 @@ public sealed class EffectsChain
     {
         // With effects off only the video boost is left, and with it off too the sound is untouched.
         if (!on && outGain == 1) return;
-        double compAtt = Math.Exp(-1 / (0.005 * rate)), compRel = Math.Exp(-1 / (0.15 * rate));
-        double limRel = Math.Exp(-1 / (0.1 * rate));
-        int holdLen = rate / 20;
         for (int f = 0; f < frames; f++)
         {
             double l = buf[2 * f], r = buf[2 * f + 1];
             if (on)
             {
-                for (int i = 0; i < 10; i++)
-                    if (eqL[i].Active) { l = eqL[i].Run(l); r = eqR[i].Run(r); }
-                if (bassL.Active) { l = bassL.Run(l); r = bassR.Run(r); }
-                if (trebleL.Active) { l = trebleL.Run(l); r = trebleR.Run(r); }
+                foreach (var b in eq) b.Run(ref l, ref r);
+                bass.Run(ref l, ref r);
+                treble.Run(ref l, ref r);
 
                 double mid = (l + r) / 2, side = (l - r) / 2;
                 // Karaoke keeps only what differs between the channels, so the centred voice
@@ -151,18 +147,20 @@ public sealed class EffectsChain
         }
     }
 
-    /// <summary>A second-order filter (RBJ cookbook) in transposed direct form II.</summary>
+    /// <summary>
+    /// A second-order filter (RBJ cookbook) in transposed direct form II, one state per channel.
+    /// </summary>
     sealed class Biquad
     {
         public enum Kind { Peak, LowShelf, HighShelf }
-        double b0 = 1, b1, b2, a1, a2, z1, z2;
+        double b0, b1, b2, a1, a2, l1, l2, r1, r2;
         /// <summary>False at 0 dB, where the filter would pass the sound unchanged anyway.</summary>
-        public bool Active { get; private set; }
+        bool active;
 
         public void Set(Kind kind, int rate, double hz, double q, double db)
         {
-            Active = db != 0;
-            if (!Active) return;
+            active = db != 0;
+            if (!active) return;
             // Keeps the top band below Nyquist at lower sample rates.
             double w = 2 * Math.PI * Math.Min(hz, rate * 0.45) / rate, cos = Math.Cos(w), alpha = Math.Sin(w) / (2 * q);
             double A = Math.Pow(10, db / 40), sq = 2 * Math.Sqrt(A) * alpha;
@@ -185,7 +183,14 @@ public sealed class EffectsChain
             b0 = n0 / d0; b1 = n1 / d0; b2 = n2 / d0; a1 = d1 / d0; a2 = d2 / d0;
         }
 
-        public double Run(double x)
+        public void Run(ref double l, ref double r)
+        {
+            if (!active) return;
+            l = Step(l, ref l1, ref l2);
+            r = Step(r, ref r1, ref r2);
+        }
+
+        double Step(double x, ref double z1, ref double z2)
         {
             double y = b0 * x + z1;
             z1 = b1 * x - a1 * y + z2;
@@ -193,7 +198,7 @@ public sealed class EffectsChain
             return y;
         }
 
-        public void Clear() => z1 = z2 = 0;
+        public void Clear() => l1 = l2 = r1 = r2 = 0;
     }
 
     /// <summary>A hall: four damped feedback combs in parallel, then two allpass diffusers.</summary>
