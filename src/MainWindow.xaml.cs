@@ -397,8 +397,7 @@ public partial class MainWindow : Window
         SetArt(cur);
         MiniT.Text = cur.Title;
         MiniS.Text = cur.IsVideoItem ? "Video" : (string.IsNullOrWhiteSpace(cur.Artist) ? "Unknown artist" : cur.Artist);
-        MetaSub.Text = cur.IsVideoItem ? "Video"
-            : string.Join("  ·  ", new[] { cur.Artist, cur.Album }.Where(x => !string.IsNullOrWhiteSpace(x)));
+        MetaSub.Text = cur.IsVideoItem ? "Video" : ArtistLine(cur);
     }
 
     void SetArt(MediaItem? it)

@@ -72,7 +72,8 @@ public sealed class PlayerController
         {
             if (Directory.Exists(p))
             {
-                try { exp.AddRange(Directory.EnumerateFiles(p, "*", SearchOption.AllDirectories)); }
+                // Unreadable subfolders are skipped instead of ending the walk; hidden files still count.
+                try { exp.AddRange(Directory.EnumerateFiles(p, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 })); }
                 catch { }
             }
             else exp.Add(p);
@@ -241,19 +242,20 @@ public sealed class PlayerController
     }
 
     // ------------ Playback ------------
-    public void Play(int i, long? startMs = null)
+    /// <summary>stepping is true when Next or Prev walk the play order, which then stays as it is.</summary>
+    public void Play(int i, long? startMs = null, bool stepping = false)
     {
         if (i < 0 || i >= Items.Count) return;
         // This must run before Index and Current change, or the outgoing position would be saved
         // under the new item.
         SavePosition();   // remember the outgoing track
         if (Current != null) Current.IsCurrent = false;
+        // Under shuffle, an item picked by hand goes just after the outgoing one (to the front when
+        // none), so Next goes on with the rest of the shuffle instead of going back to it.
+        if (S.Shuffle && !stepping) { order.Remove(i); order.Insert(order.IndexOf(Index) + 1, i); }
         Index = i;
         Current = Items[i];
         Current.IsCurrent = true;
-        // Under shuffle, the chosen item goes to the front of the order, so Next continues with
-        // order[1] whether the track was picked by hand or reached automatically.
-        if (S.Shuffle) { order.Remove(i); order.Insert(0, i); }
         AbA = AbB = null;
 
         // An explicit start wins. Otherwise the remembered position is used only when resume is
@@ -268,8 +270,8 @@ public sealed class PlayerController
             Engine.Open(Current.Path_, start, Fx.Pitch, autoPlay: true);
             Engine.SetRate(Fx.Speed);
             ApplyFx();
-            // A subtitle matches when its name begins with the video's name, so a video named
-            // "film" also matches "film.en.srt".
+            // A subtitle matches when its name is the video's name, alone or followed by a dot, so a
+            // video named "film" also matches "film.en.srt" but not "film 2.srt".
             if (Current.IsVideoItem) AutoSubtitle(Current.Path_);  // picks up a matching subtitle file
         }
         catch (Exception ex) { Storage.Log("Play failed: " + ex); Message?.Invoke("Could not play: " + ex.Message); }
@@ -285,7 +287,8 @@ public sealed class PlayerController
             string name = Path.GetFileNameWithoutExtension(path);
             string? sub = Directory.EnumerateFiles(dir).FirstOrDefault(f =>
                 MediaItem.SubExt.Contains(Path.GetExtension(f).ToLowerInvariant()) &&
-                Path.GetFileNameWithoutExtension(f).StartsWith(name, StringComparison.OrdinalIgnoreCase));
+                Path.GetFileNameWithoutExtension(f) is var s &&
+                (s.Equals(name, StringComparison.OrdinalIgnoreCase) || s.StartsWith(name + ".", StringComparison.OrdinalIgnoreCase)));
             if (sub != null)
             {
                 await Task.Delay(800);   // let the media start loading
@@ -310,14 +313,15 @@ public sealed class PlayerController
         int pos = order.IndexOf(Index);
         // pos is -1 when nothing is current, and the last slot means the end of the order. At the
         // end, an automatic advance with repeat off stops; otherwise playback wraps to the start,
-        // with a fresh shuffle when shuffle is on.
+        // with a fresh shuffle when shuffle is on. That shuffle puts the current item first, so it
+        // starts from the one after it.
         if (pos < 0 || pos >= order.Count - 1)
         {
             if (auto && S.Repeat == 0) { Engine.Stop(); StateChanged?.Invoke(); return; }
             if (S.Shuffle) RebuildOrder();
-            Play(order[0]);
+            Play(order.Count > 1 && order[0] == Index ? order[1] : order[0], stepping: true);
         }
-        else Play(order[pos + 1]);
+        else Play(order[pos + 1], stepping: true);
     }
 
     public void Prev()
@@ -328,7 +332,7 @@ public sealed class PlayerController
         int pos = order.IndexOf(Index);
         // From the first slot, or with nothing current (pos -1), Prev wraps to the last item in
         // the order.
-        Play(pos > 0 ? order[pos - 1] : order[^1]);
+        Play(pos > 0 ? order[pos - 1] : order[^1], stepping: true);
     }
 
     public void SeekBy(int seconds) => Engine.SeekRel(seconds * 1000L);

@@ -150,7 +150,7 @@ public sealed class PlayerEngine : IDisposable
         {
             // EndReached can also fire while Stop or Open is running. The token taken here is
             // compared on the UI thread, so Ended reaches listeners only if no Open or Stop has
-            // happened since.
+            // happened since; both bump it once mp.Stop has returned.
             var t = openToken;                 // capture: fires when stopping!
             ui.BeginInvoke(new Action(() => { if (t == openToken) Ended?.Invoke(); }));
         };
@@ -167,9 +167,6 @@ public sealed class PlayerEngine : IDisposable
 
     public void Open(string path, long startMs = 0, bool keepPitch = true, bool autoPlay = true)
     {
-        // Bumping the token first makes any EndReached from the previous file stale before mp.Stop
-        // below can raise it.
-        openToken++;
         LengthMs = 0;
         HasVideo = false;
         AudioTracks = [];
@@ -178,11 +175,16 @@ public sealed class PlayerEngine : IDisposable
         // critical: fence older end-of-file/track events and silence update callbacks
         flushing = true;
         ClearAudio();
-        lock (ChainLock) Chain.Reset();
         firstAudio = false;
         cbCount = 0;
         Storage.Log("Open: " + path);
         mp.Stop();
+        // Bumped after the stop, so an EndReached that the previous file raised during it took
+        // the old token and stays stale.
+        openToken++;
+        // A callback let out of its wait by flushing may have added old samples since the clear.
+        ClearAudio();
+        lock (ChainLock) Chain.Reset();
         flushing = false;
         var m = new Media(vlc, path, FromType.FromPath);
         if (!keepPitch) m.AddOption(":no-audio-time-stretch");
@@ -220,9 +222,9 @@ public sealed class PlayerEngine : IDisposable
 
     public void Stop()
     {
-        openToken++;               // invalidate pending end/track events
         flushing = true;           // silence immediately, synchronously
         mp.Stop();
+        openToken++;               // invalidate pending end/track events, those raised during the stop too
         flushing = false;
         ClearAudio();
         HasVideo = false;
@@ -332,15 +334,17 @@ public sealed class PlayerEngine : IDisposable
             }
             else
             {
+                WasapiOut? wasapi = null;
                 try
                 {
-                    var w = new WasapiOut(NAudio.CoreAudioApi.AudioClientShareMode.Shared, true, 100);
+                    var w = wasapi = new WasapiOut(NAudio.CoreAudioApi.AudioClientShareMode.Shared, true, 100);
                     w.Init(buf);
                     wave = w;
                     latencyMs = 110;
                 }
                 catch (Exception ex)
                 {
+                    wasapi?.Dispose();   // frees the device that Init failed on
                     Storage.Log("WASAPI failed, using WaveOut: " + ex.Message);
                     var w = new WaveOutEvent { DesiredLatency = 200, NumberOfBuffers = 4 };
                     w.Init(buf);
