@@ -337,9 +337,9 @@ public sealed class PlayerEngine : IDisposable
                 WasapiOut? wasapi = null;
                 try
                 {
-                    var w = wasapi = new WasapiOut(NAudio.CoreAudioApi.AudioClientShareMode.Shared, true, 100);
-                    w.Init(buf);
-                    wave = w;
+                    wasapi = new WasapiOut(NAudio.CoreAudioApi.AudioClientShareMode.Shared, true, 100);
+                    wasapi.Init(buf);
+                    wave = wasapi;
                     latencyMs = 110;
                 }
                 catch (Exception ex)
