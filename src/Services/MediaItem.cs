@@ -24,7 +24,7 @@ public sealed class MediaItem : INotifyPropertyChanged
     public static bool IsVideo(string p) => VideoExt.Contains(Path.GetExtension(p).ToLowerInvariant());
     public static bool IsMedia(string p) => IsAudio(p) || IsVideo(p);
 
-    public string Path_ { get; }
+    public string FilePath { get; }
     public bool IsVideoItem { get; set; }
 
     private string title = "";
@@ -53,7 +53,7 @@ public sealed class MediaItem : INotifyPropertyChanged
     /// <summary>
     /// File name plus byte size, so the same file in another folder gives the same key.
     /// </summary>
-    public string Key => Path.GetFileName(Path_) + "|" + Size;
+    public string Key => Path.GetFileName(FilePath) + "|" + Size;
 
     private bool current;
     public bool IsCurrent { get => current; set { current = value; N(nameof(IsCurrent)); } }
@@ -63,7 +63,7 @@ public sealed class MediaItem : INotifyPropertyChanged
 
     public MediaItem(string path)
     {
-        Path_ = path;
+        FilePath = path;
         IsVideoItem = IsVideo(path);
         title = Path.GetFileNameWithoutExtension(path);
         // Size stays 0 if the file cannot be read.
@@ -85,7 +85,7 @@ public sealed class MediaItem : INotifyPropertyChanged
         TagsLoaded = true;
         try
         {
-            using var tf = TagLib.File.Create(Path_);
+            using var tf = TagLib.File.Create(FilePath);
             var tag = tf.Tag;
             // Falls back to the album artist when no performer is tagged.
             string? ti = tag.Title, ar = tag.FirstPerformer ?? tag.FirstAlbumArtist, al = tag.Album;
@@ -122,7 +122,7 @@ public sealed class MediaItem : INotifyPropertyChanged
     {
         try
         {
-            var dir = System.IO.Path.GetDirectoryName(Path_);
+            var dir = System.IO.Path.GetDirectoryName(FilePath);
             if (dir is null) return null;
             // Names are tried in order, each with jpg, jpeg, then png; the first file found wins.
             foreach (var name in new[] { "cover", "folder", "front", "albumart", "album", "art" })

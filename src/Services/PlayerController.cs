@@ -91,7 +91,7 @@ public sealed class PlayerController
         int firstNew = -1;
         foreach (string f in media)
         {
-            var dup = Items.FirstOrDefault(i => string.Equals(i.Path_, f, StringComparison.OrdinalIgnoreCase));
+            var dup = Items.FirstOrDefault(i => string.Equals(i.FilePath, f, StringComparison.OrdinalIgnoreCase));
             // Paths already queued are not added again, but the first one still counts as the item
             // to play.
             if (dup != null) { if (firstNew < 0) firstNew = Items.IndexOf(dup); continue; }
@@ -126,7 +126,7 @@ public sealed class PlayerController
         Renumber(); RebuildOrder(); QueueChanged?.Invoke();
     }
 
-    private void SaveQueue() => Storage.Save("queue.json", Items.Select(i => i.Path_).ToList());
+    private void SaveQueue() => Storage.Save("queue.json", Items.Select(i => i.FilePath).ToList());
 
     public void Remove(MediaItem it)
     {
@@ -263,16 +263,16 @@ public sealed class PlayerController
         long start = startMs ?? (S.Resume ? Pos.Get(Current.Key) : 0);
         // A missing file leaves Current switched to the new item, but nothing is opened and no
         // change events fire.
-        if (!File.Exists(Current.Path_)) { Message?.Invoke("File not found: " + Current.Title); return; }
+        if (!File.Exists(Current.FilePath)) { Message?.Invoke("File not found: " + Current.Title); return; }
         try
         {
             Engine.AudioSyncMs = S.AudioSyncMs;
-            Engine.Open(Current.Path_, start, Fx.Pitch, autoPlay: true);
+            Engine.Open(Current.FilePath, start, Fx.Pitch, autoPlay: true);
             Engine.SetRate(Fx.Speed);
             ApplyFx();
             // A subtitle matches when its name is the video's name, alone or followed by a dot, so a
             // video named "film" also matches "film.en.srt" but not "film 2.srt".
-            if (Current.IsVideoItem) AutoSubtitle(Current.Path_);  // picks up a matching subtitle file
+            if (Current.IsVideoItem) AutoSubtitle(Current.FilePath);  // picks up a matching subtitle file
         }
         catch (Exception ex) { Storage.Log("Play failed: " + ex); Message?.Invoke("Could not play: " + ex.Message); }
         ItemChanged?.Invoke();

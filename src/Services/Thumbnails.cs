@@ -20,10 +20,10 @@ public static class Thumbnails
     {
         long mt = 0;
         // An unreadable write time leaves 0 in the key instead of failing.
-        try { mt = File.GetLastWriteTimeUtc(it.Path_).Ticks; } catch { }
+        try { mt = File.GetLastWriteTimeUtc(it.FilePath).Ticks; } catch { }
         // The key changes when path, size or write time change, so an edited file gets a new
         // thumbnail. 20 hex characters are the first 10 bytes of the hash.
-        string key = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(it.Path_ + "|" + it.Size + "|" + mt))).Substring(0, 20);
+        string key = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(it.FilePath + "|" + it.Size + "|" + mt))).Substring(0, 20);
         return Path.Combine(Dir, key + ".png");
     }
 
@@ -103,7 +103,7 @@ public static class Thumbnails
         // Start offset in seconds. A 10-minute video (600000 ms) starts at 75 s, a 1-hour one is
         // capped at 90 s, and an unknown duration starts at 8 s.
         long start = it.DurMs > 0 ? Math.Clamp(it.DurMs / 1000 / 8, 1, 90) : 8;
-        using var media = new LibVLCSharp.Shared.Media(vlc, it.Path_, LibVLCSharp.Shared.FromType.FromPath);
+        using var media = new LibVLCSharp.Shared.Media(vlc, it.FilePath, LibVLCSharp.Shared.FromType.FromPath);
         media.AddOption(":no-audio");
         media.AddOption(":start-time=" + start);
         using var player = new LibVLCSharp.Shared.MediaPlayer(media);
