@@ -108,7 +108,7 @@ public sealed class PlayerEngine : IDisposable
 
     private long audioSyncMs;   // negative = audio earlier, positive = later
 
-    public PlayerEngine(Dispatcher dispatcher, int subtitleFontPercent = 0, string audioOut = "wasapi")
+    public PlayerEngine(Dispatcher dispatcher, int subtitleTextLines = 0, string audioOut = "wasapi")
     {
         ui = dispatcher;
         outMode = audioOut;
@@ -121,7 +121,7 @@ public sealed class PlayerEngine : IDisposable
             "--no-stats", "--no-snapshot-preview",
             "--audio-resampler=soxr"
         };
-        if (subtitleFontPercent > 0) args.Add("--freetype-rel-fontsize=" + subtitleFontPercent);
+        if (subtitleTextLines > 0) args.Add("--freetype-rel-fontsize=" + subtitleTextLines);
         vlc = new LibVLC([.. args]);
         mp = new MediaPlayer(vlc);
 
