@@ -155,7 +155,7 @@ public partial class MainWindow
         PresetLabel();
         presetBtn.Click += (_, _) =>
         {
-            var items = Presets.All.Keys.Select(n => ((string)n, (bool)(n == Fx.Preset), (Action)(() => ApplyPreset(n)))).ToList();
+            var items = Presets.All.Keys.Select(n => (n, n == Fx.Preset, (Action)(() => ApplyPreset(n)))).ToList();
             ShowMenu(presetBtn, "Equalizer preset", items);
         };
         var eqCard = MakeCard("Equalizer", out var eqBody, presetBtn);

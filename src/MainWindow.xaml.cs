@@ -203,8 +203,7 @@ public partial class MainWindow : Window
 
         VideoList.ItemTemplate = (DataTemplate)FindResource("VideoTile");
         VideoList.ItemContainerStyle = (Style)FindResource("CardItem");
-        var vp = new FrameworkElementFactory(typeof(WrapPanel));
-        VideoList.ItemsPanel = new ItemsPanelTemplate(vp);
+        VideoList.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)));
         ScrollViewer.SetVerticalScrollBarVisibility(VideoList, ScrollBarVisibility.Auto);
 
         QueueList.ItemTemplate = (DataTemplate)FindResource("QueueRow");
@@ -226,7 +225,7 @@ public partial class MainWindow : Window
         {
             // Clicks on the row's remove button are ignored here so that removing a row does not
             // also start playing it.
-            if ((e.OriginalSource as DependencyObject) is DependencyObject d && FindParent<Button>(d) != null) return;
+            if (e.OriginalSource is DependencyObject d && FindParent<Button>(d) != null) return;
             ClickItem(e, QueueList);
         };
         QueueList.PreviewMouseMove += Queue_DragStart;
@@ -253,7 +252,7 @@ public partial class MainWindow : Window
 
     void ClickItem(MouseButtonEventArgs e, ListBox lb)
     {
-        if ((e.OriginalSource as DependencyObject) is not DependencyObject d) return;
+        if (e.OriginalSource is not DependencyObject d) return;
         var li = FindParent<ListBoxItem>(d);
         if (li?.DataContext is MediaItem m)
         {
@@ -315,7 +314,7 @@ public partial class MainWindow : Window
         var moved = (MediaItem)e.Data.GetData("midavan-item")!;
         e.Handled = true;
         // Dropping onto the dragged item itself or onto an empty area does nothing.
-        if ((e.OriginalSource as DependencyObject) is DependencyObject d
+        if (e.OriginalSource is DependencyObject d
             && FindParent<ListBoxItem>(d)?.DataContext is MediaItem target && target != moved)
             ctl.Move(ctl.Items.IndexOf(moved), ctl.Items.IndexOf(target));
     }
@@ -459,9 +458,8 @@ public partial class MainWindow : Window
         {
             engine.Spectrum.Update();
             Viz.Redraw();
-            double bass = Viz.Bass;
             // Bass pulses the cover art by up to 4% (Bass 1.0 gives a scale of 1.04).
-            ArtScale.ScaleX = ArtScale.ScaleY = 1.0 + bass * 0.04;
+            ArtScale.ScaleX = ArtScale.ScaleY = 1.0 + Viz.Bass * 0.04;
         }
     }
 

@@ -100,8 +100,7 @@ public sealed class PlayerController
             Items.Add(it);
             if (firstNew < 0) firstNew = Items.Count - 1;
             // Tags load off the UI thread for each new item.
-            var cap = it;
-            Task.Run(() => cap.LoadTags());
+            Task.Run(() => it.LoadTags());
         }
         Renumber();
         RebuildOrder();
@@ -120,8 +119,7 @@ public sealed class PlayerController
             var it = new MediaItem(p);
             LoadCustomArt(it);
             Items.Add(it);
-            var cap = it;
-            Task.Run(() => cap.LoadTags());
+            Task.Run(() => it.LoadTags());
         }
         Renumber(); RebuildOrder(); QueueChanged?.Invoke();
     }
