@@ -51,10 +51,10 @@ public partial class MainWindow : Window
         if (Fx.Eq == null || Fx.Eq.Length != 10) Fx.Eq = new double[10];
         InitializeComponent();
 
-        // Saved window sizes are clamped to the XAML minimums below and to a ceiling, so a corrupt
+        // Saved window sizes are clamped to the XAML minimums and to a ceiling, so a corrupt
         // or huge value cannot open an unusable window.
-        Width = Math.Clamp(S.WinW, 900, 4000);
-        Height = Math.Clamp(S.WinH, 600, 3000);
+        Width = Math.Clamp(S.WinW, MinWidth, 4000);
+        Height = Math.Clamp(S.WinH, MinHeight, 3000);
         if (S.Maximized) WindowState = WindowState.Maximized;
         Icon = new BitmapImage(new Uri("pack://application:,,,/Assets/icon.ico"));
 
