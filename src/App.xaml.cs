@@ -11,7 +11,7 @@ using IxviNix.Services;
 
 namespace IxviNix
 {
-    /// <summary>It's me, the app — single copy of the program.</summary>
+    /// <summary>The application, of which one copy runs; a second start hands its files to it.</summary>
     public partial class App : Application
     {
         Mutex? single;

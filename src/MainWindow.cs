@@ -243,7 +243,7 @@ public partial class MainWindow
                 Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(34, ac.R, ac.G, ac.B)),
                 Height = 96
             };
-            // kör + háromszög
+            // circle + triangle
             var gr = new Grid { Width = 46, Height = 46, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             gr.Children.Add(new System.Windows.Shapes.Ellipse { Stroke = new SolidColorBrush(ac), StrokeThickness = 3.5 });
             gr.Children.Add(new System.Windows.Shapes.Path { Fill = new SolidColorBrush(ac), Data = System.Windows.Media.Geometry.Parse("M 17,13 L 17,33 L 34,23 Z"), Stretch = System.Windows.Media.Stretch.None });
@@ -410,7 +410,7 @@ public partial class MainWindow
         host.Children.Add(new Border { Height = 20 });
     }
 
-    // ---------------- thumbnail-méret követők ----------------
+    // ---------------- tile sizing ----------------
     void FitThemeCards()
     {
         double w = ThemeGrid.ActualWidth;

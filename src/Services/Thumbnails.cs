@@ -150,7 +150,7 @@ public static class Thumbnails
         long len = 0;
         try { len = player.Length; } catch { }
         try { player.Stop(); } catch { }
-        Thread.Sleep(60); // the Video_lock BACK-call has to be out before the callback chroma buffer is freed/recycled
+        Thread.Sleep(60); // the lock callback must have returned before its frame buffer is freed
         lock (lockObj) { if (buf != IntPtr.Zero) { Marshal.FreeHGlobal(buf); buf = IntPtr.Zero; } }
         // A duration learned from the decode is stored on the UI thread, only when the item had
         // none.
