@@ -370,7 +370,7 @@ public partial class MainWindow : Window
         MetaTitle.Text = it?.Title ?? "No media";
         MetaSub.Text = it == null ? "—" : (it.IsVideoItem ? "Video" : ArtistLine(it));
         MiniT.Text = it?.Title ?? "IxviNix";
-        MiniS.Text = it == null ? "Ready" : (it.IsVideoItem ? "Video" : (string.IsNullOrWhiteSpace(it.Artist) ? "Unknown artist" : it.Artist));
+        MiniS.Text = it?.Sub ?? "Ready";
         Title = it == null ? "IxviNix" : it.Title + " — IxviNix";
         SetArt(it);
         // Removing before adding keeps at most one subscription when the same item becomes current
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
         MetaTitle.Text = cur.Title;
         SetArt(cur);
         MiniT.Text = cur.Title;
-        MiniS.Text = cur.IsVideoItem ? "Video" : (string.IsNullOrWhiteSpace(cur.Artist) ? "Unknown artist" : cur.Artist);
+        MiniS.Text = cur.Sub;
         MetaSub.Text = cur.IsVideoItem ? "Video" : ArtistLine(cur);
     }
 
