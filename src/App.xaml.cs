@@ -33,9 +33,9 @@ namespace IxviNix
                 try
                 {
                     using var c = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
-                    // Waits at most 1.5 s for the first copy; if it doesn't answer, the exception
-                    // is swallowed and this copy still exits.
-                    c.Connect(1500);
+                    // The first copy opens its pipe only once its main window is built, so this
+                    // waits up to 10 s for it; if it still doesn't answer, this copy exits.
+                    c.Connect(10000);
                     // Paths are joined by newlines and the receiver splits on the same character,
                     // so both sides must keep this format.
                     var bytes = Encoding.UTF8.GetBytes(string.Join("\n", files));
