@@ -58,7 +58,7 @@ namespace IxviNix
 
             // The theme must be applied before MakeSplash, which looks up the theme brushes with
             // FindResource.
-            IxviNix.Services.Theme.Apply(Storage.Load<IxviNix.Services.AppSettings>("settings.json", () => new()).Theme);
+            Theme.Apply(Storage.Load<AppSettings>("settings.json", () => new()).Theme);
 
             StartupFiles = files;
             base.OnStartup(e);
@@ -98,15 +98,15 @@ namespace IxviNix
         static Window MakeSplash()
         {
             var img = new Image { Width = 84, Height = 84, Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/logo.png")) };
-            var txt = new TextBlock { Text = "IxviNix", FontSize = 22, FontWeight = FontWeights.SemiBold, Foreground = (System.Windows.Media.Brush)Current.FindResource("FgBrush"),
-                                      HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 4) };
-            var sub = new TextBlock { Text = "Loading…", Foreground = (System.Windows.Media.Brush)Current.FindResource("MutBrush"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            var txt = new TextBlock { Text = "IxviNix", FontSize = 22, FontWeight = FontWeights.SemiBold, Foreground = (Brush)Current.FindResource("FgBrush"),
+                                      HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 4) };
+            var sub = new TextBlock { Text = "Loading…", Foreground = (Brush)Current.FindResource("MutBrush"), HorizontalAlignment = HorizontalAlignment.Center };
             var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             stack.Children.Add(img); stack.Children.Add(txt); stack.Children.Add(sub);
-            var card = new Border { Background = (System.Windows.Media.Brush)Current.FindResource("Bg2Brush"), BorderBrush = (System.Windows.Media.Brush)Current.FindResource("AcBrush"),
+            var card = new Border { Background = (Brush)Current.FindResource("Bg2Brush"), BorderBrush = (Brush)Current.FindResource("AcBrush"),
                                     BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(18), Child = stack };
             return new Window { Width = 340, Height = 220, WindowStyle = WindowStyle.None, AllowsTransparency = true,
-                                Background = System.Windows.Media.Brushes.Transparent, WindowStartupLocation = WindowStartupLocation.CenterScreen,
+                                Background = Brushes.Transparent, WindowStartupLocation = WindowStartupLocation.CenterScreen,
                                 ShowInTaskbar = false, Topmost = true, Content = card };
         }
 

@@ -93,7 +93,7 @@ public partial class MainWindow
         object content = text;
         if (icon != null)
         {
-            var c = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var c = new StackPanel { Orientation = Orientation.Horizontal };
             c.Children.Add(new Icon { Kind = icon, Width = 17, Height = 17 });
             c.Children.Add(new TextBlock { Text = text, Margin = new Thickness(7, 0, 0, 0) });
             content = c;
@@ -126,7 +126,7 @@ public partial class MainWindow
         var host = FxPanel;
         host.Children.Clear();
         var head = new DockPanel { Margin = new Thickness(0, 0, 0, 16) };
-        var right = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var right = new StackPanel { Orientation = Orientation.Horizontal };
         DockPanel.SetDock(right, Dock.Right);
         var sw = new CheckBox { Style = (Style)FindResource("Sw"), Content = "Effects on", IsChecked = Fx.On, Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
         sw.Click += (_, _) => { Fx.On = sw.IsChecked == true; FxChanged(); Osd(Fx.On ? "Effects on" : "Effects off"); };
@@ -148,10 +148,10 @@ public partial class MainWindow
         host.Children.Add(head);
 
         // preset picker
-        presetBtn = new Button { Style = (Style)FindResource("Btn"), Width = 250, HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch, Margin = new Thickness(0) };
+        presetBtn = new Button { Style = (Style)FindResource("Btn"), Width = 250, HorizontalContentAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0) };
         // The preset label is rebuilt as a new element each time, since the button content is
         // replaced rather than edited.
-        void PresetLabel() { var g = new Grid(); g.Children.Add(new TextBlock { Text = Fx.Preset, HorizontalAlignment = System.Windows.HorizontalAlignment.Left }); g.Children.Add(new TextBlock { Text = "⌄", HorizontalAlignment = System.Windows.HorizontalAlignment.Right, FontWeight = FontWeights.Bold }); presetBtn.Content = g; }
+        void PresetLabel() { var g = new Grid(); g.Children.Add(new TextBlock { Text = Fx.Preset, HorizontalAlignment = HorizontalAlignment.Left }); g.Children.Add(new TextBlock { Text = "⌄", HorizontalAlignment = HorizontalAlignment.Right, FontWeight = FontWeights.Bold }); presetBtn.Content = g; }
         PresetLabel();
         presetBtn.Click += (_, _) =>
         {
@@ -169,13 +169,13 @@ public partial class MainWindow
             col.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             col.RowDefinitions.Add(new RowDefinition());
             col.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var val = new TextBlock { Text = Fx.Eq[i].ToString("+0;-0;0"), Foreground = (Brush)FindResource("AcBrush"), FontSize = 11, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
-            var sl = new Slider { Style = (Style)FindResource("EqSld"), Minimum = -12, Maximum = 12, Value = Fx.Eq[i], HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 8) };
+            var val = new TextBlock { Text = Fx.Eq[i].ToString("+0;-0;0"), Foreground = (Brush)FindResource("AcBrush"), FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center };
+            var sl = new Slider { Style = (Style)FindResource("EqSld"), Minimum = -12, Maximum = 12, Value = Fx.Eq[i], HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 8) };
             // The label shows whole dB while the stored gain rounds to half dB, e.g. 3.3 shows
             // "+3" and stores 3.5. Any user move switches the preset to Custom.
             sl.ValueChanged += (_, e) => { val.Text = Math.Round(e.NewValue).ToString("+0;-0;0"); if (updatingUi) return; Fx.Eq[i] = Math.Round(e.NewValue * 2) / 2; Fx.Preset = "Custom"; PresetLabel(); FxChanged(); };
             sl.MouseDoubleClick += (_, _) => sl.Value = 0;
-            var lab = new TextBlock { Text = FxSettings.BandLabels[i], Style = (Style)FindResource("Muted"), FontSize = 11, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            var lab = new TextBlock { Text = FxSettings.BandLabels[i], Style = (Style)FindResource("Muted"), FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center };
             Grid.SetRow(val, 0); Grid.SetRow(sl, 1); Grid.SetRow(lab, 2);
             col.Children.Add(val); col.Children.Add(sl); col.Children.Add(lab);
             bars.Children.Add(col);
@@ -229,7 +229,7 @@ public partial class MainWindow
     {
         ThemeGrid.Children.Clear();
         int n = 0;
-        static System.Windows.Media.Color C(string hex) => Theme.C(hex);
+        static Color C(string hex) => Theme.C(hex);
         foreach (var t in Theme.All)
         {
             n++;
@@ -240,18 +240,18 @@ public partial class MainWindow
             var thumb = new Border
             {
                 CornerRadius = new CornerRadius(10),
-                Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(34, ac.R, ac.G, ac.B)),
+                Background = new SolidColorBrush(Color.FromArgb(34, ac.R, ac.G, ac.B)),
                 Height = 96
             };
             // circle + triangle
-            var gr = new Grid { Width = 46, Height = 46, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            gr.Children.Add(new System.Windows.Shapes.Ellipse { Stroke = new SolidColorBrush(ac), StrokeThickness = 3.5 });
-            gr.Children.Add(new System.Windows.Shapes.Path { Fill = new SolidColorBrush(ac), Data = System.Windows.Media.Geometry.Parse("M 17,13 L 17,33 L 34,23 Z"), Stretch = System.Windows.Media.Stretch.None });
+            var gr = new Grid { Width = 46, Height = 46, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            gr.Children.Add(new Ellipse { Stroke = new SolidColorBrush(ac), StrokeThickness = 3.5 });
+            gr.Children.Add(new Path { Fill = new SolidColorBrush(ac), Data = Geometry.Parse("M 17,13 L 17,33 L 34,23 Z"), Stretch = Stretch.None });
             thumb.Child = gr;
             // swatch
             var sw = new Grid { Height = 4, Margin = new Thickness(0, 9, 0, 0) };
-            sw.Children.Add(new Border { CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(68, ac.R, ac.G, ac.B)) });
-            sw.Children.Add(new Border { CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(ac), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = 100 });
+            sw.Children.Add(new Border { CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(Color.FromArgb(68, ac.R, ac.G, ac.B)) });
+            sw.Children.Add(new Border { CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(ac), HorizontalAlignment = HorizontalAlignment.Left, Width = 100 });
 
             var stack = new StackPanel();
             stack.Children.Add(thumb);
@@ -432,7 +432,7 @@ public partial class MainWindow
         double cw = Math.Floor((w - cols * 14) / cols + 14) - 14;
         // Tile sizes are published as app resources that the tile templates read; art height is
         // width less 16 times the ratio, e.g. 250 at 9/16 gives 131.
-        System.Windows.Application.Current.Resources[wKey] = cw;
-        System.Windows.Application.Current.Resources[hKey] = Math.Round((cw - 16) * ratio);
+        Application.Current.Resources[wKey] = cw;
+        Application.Current.Resources[hKey] = Math.Round((cw - 16) * ratio);
     }
 }

@@ -769,7 +769,7 @@ public partial class MainWindow : Window
     }
 
     // ---------------- close ----------------
-    void Win_Closing(object? s, System.ComponentModel.CancelEventArgs e)
+    void Win_Closing(object? s, CancelEventArgs e)
     {
         try
         {

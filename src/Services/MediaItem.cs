@@ -122,13 +122,13 @@ public sealed class MediaItem : INotifyPropertyChanged
     {
         try
         {
-            var dir = System.IO.Path.GetDirectoryName(FilePath);
+            var dir = Path.GetDirectoryName(FilePath);
             if (dir is null) return null;
             // Names are tried in order, each with jpg, jpeg, then png; the first file found wins.
             foreach (var name in new[] { "cover", "folder", "front", "albumart", "album", "art" })
                 foreach (var ext in new[] { ".jpg", ".jpeg", ".png" })
                 {
-                    var f = System.IO.Path.Combine(dir, name + ext);
+                    var f = Path.Combine(dir, name + ext);
                     if (System.IO.File.Exists(f))
                     {
                         var bmp = new BitmapImage();

@@ -27,13 +27,13 @@ public sealed class Icon : FrameworkElement
             new FrameworkPropertyMetadata(2.0, FrameworkPropertyMetadataOptions.AffectsRender));
 
     public string Kind { get => (string)GetValue(KindProperty); set => SetValue(KindProperty, value); }
-    public System.Windows.Media.Brush Foreground { get => (System.Windows.Media.Brush)GetValue(ForegroundProperty); set => SetValue(ForegroundProperty, value); }
+    public Brush Foreground { get => (Brush)GetValue(ForegroundProperty); set => SetValue(ForegroundProperty, value); }
     public double StrokeWidth { get => (double)GetValue(StrokeWidthProperty); set => SetValue(StrokeWidthProperty, value); }
 
     /// <summary>
     /// Empty until Kind names a known icon; an unknown or empty Kind draws nothing.
     /// </summary>
-    private (Geometry g, bool filled)[] geos = System.Array.Empty<(Geometry, bool)>();
+    private (Geometry g, bool filled)[] geos = Array.Empty<(Geometry, bool)>();
 
     public Icon()
     {
@@ -55,15 +55,15 @@ public sealed class Icon : FrameworkElement
                 return (g, p.filled);
             }).ToArray();
         else
-            geos = System.Array.Empty<(Geometry, bool)>();
+            geos = Array.Empty<(Geometry, bool)>();
         InvalidateVisual();
     }
 
-    protected override void OnRender(System.Windows.Media.DrawingContext dc)
+    protected override void OnRender(DrawingContext dc)
     {
         // Paths are authored on a 24x24 grid; a 20x20 icon gives scale 20/24 ≈ 0.83. StrokeWidth
         // is scaled too, so 2.0 draws about 1.67 pixels wide.
-        double scale = System.Math.Min(ActualWidth, ActualHeight) / 24.0;
+        double scale = Math.Min(ActualWidth, ActualHeight) / 24.0;
         // Before layout ActualWidth is 0, so nothing is drawn until the element has a size.
         if (scale <= 0) return;
         dc.PushTransform(new ScaleTransform(scale, scale));
